@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Pipes;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
@@ -12,16 +11,9 @@ using System.Security.Principal;
 using System.Diagnostics;
 using System.Globalization;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Automation;
-using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Windows.Media.Effects;
-using System.Windows.Threading;
 using Microsoft.Win32;
-using System.Security.Cryptography;
-using System.Diagnostics.CodeAnalysis;
 
 namespace MelnoTia.InstallerStudio {
     internal static class Program {
@@ -92,14 +84,14 @@ namespace MelnoTia.InstallerStudio {
         }
 
         public string ReadInstallLocation(bool allUsers) {
-            using (RegistryKey hive = RegistryKeyBase(allUsers))
+            using (RegistryKey hive = OpenHive(allUsers))
             using (RegistryKey key = hive.OpenSubKey(RegistryKey)) {
                 string location = key == null ? null : key.GetValue("InstallLocation") as string;
                 return string.IsNullOrWhiteSpace(location) ? null : location;
             }
         }
 
-        static RegistryKey RegistryKeyBase(bool allUsers) {
+        static RegistryKey OpenHive(bool allUsers) {
             RegistryHive hive = allUsers ? RegistryHive.LocalMachine : RegistryHive.CurrentUser;
             // Opens the native view on 64-bit Windows so a 32-bit process reads the same keys the
             // installer writes.
@@ -189,8 +181,7 @@ namespace MelnoTia.InstallerStudio {
                 total < length || localOffset > total - length) {
                 return null;
             }
-            var progress = new InstallProgress(length) { offset = localOffset, overall = total };
-            return progress;
+            return new InstallProgress(length) { offset = localOffset, overall = total };
         }
 
         public bool TryRead(string message, out double fraction) {
@@ -312,14 +303,14 @@ namespace MelnoTia.InstallerStudio {
                     // The receipt can arrive shortly after the process exits; this waits up to
                     // about 2 seconds for it.
                     for (int attempt = 0; attempt < 20; attempt++) {
-                        lock (gate) if ((int)receiptPid == worker.Id) break;
+                        lock (gate) if (receiptPid == worker.Id) break;
                         await Task.Delay(100);
                     }
-                    bool receipt; lock (gate) receipt = (int)receiptPid == worker.Id;
+                    bool receipt; lock (gate) receipt = receiptPid == worker.Id;
                     string installed = options.InstalledDiagnostic();
                     // Success needs all three: exit code 0, a receipt from this exact process, and
                     // the registered folder holding both executables.
-                    if (!InstallSession.IsComplete(worker.ExitCode, receipt, installed == "OK"))
+                    if (!IsComplete(worker.ExitCode, receipt, installed == "OK"))
                         throw new IOException("安装未完成。退出码：" + worker.ExitCode + "；完成回执：" + (receipt ? "已确认" : "未收到匹配的安装进程回执") + "；文件检查：" + installed + (pipeError == null ? "" : "；状态通道异常：" + pipeError));
                 }
             } catch (Exception ex) { failure = ex; }
